@@ -76,6 +76,9 @@ public class CloudTests
         var server = (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
         await server.SendAsync(Encoding.UTF8.GetBytes("""{"command":"open_drawer"}"""), WebSocketMessageType.Text, true, default);
         await WaitUntil(() => commands.Contains("open_drawer") && client.IsConnected);
+        await server.SendAsync(Encoding.UTF8.GetBytes("""{"command":"print_"""), WebSocketMessageType.Text, false, default);
+        await server.SendAsync(Encoding.UTF8.GetBytes($$"""receipt","text":"{{new string('x', 9000)}}"}"""), WebSocketMessageType.Text, true, default);
+        await WaitUntil(() => commands.Contains("print_receipt"));
 
         await client.SendEventAsync(Scan("111"));
         var buffer = new byte[8192];

@@ -48,7 +48,9 @@ public class HardwareTests
         scanner.EventReceived += (_, e) => events.Enqueue(e);
         await scanner.StartListeningAsync(Session());
 
-        await File.WriteAllTextAsync($"{dir}/host", "4006381333931\r\n5901234123457\r\n");
+        await File.WriteAllTextAsync($"{dir}/host", "4006381333931\r\n59012");
+        await Task.Delay(300);
+        await File.WriteAllTextAsync($"{dir}/host", "34123457\r\n");
         await WaitUntil(() => events.Count == 2);
         Assert.Equal(new object?[] { "4006381333931", "5901234123457" }, events.Select(e => e.Payload["barcode"]));
         Assert.All(events, e => Assert.Equal("barcode.scan", e.EventType));

@@ -56,12 +56,14 @@ public class ServiceTests
         await WaitUntil(() => queue.PendingCount == 1);
 
         cloud.Down = null;
+        cloud.Slow = "/events/batch";
+        Assert.True(await service.StartPosSessionAsync("POS-01"));
         Assert.True(await service.StartPosSessionAsync("POS-01"));
         await WaitUntil(() => queue.PendingCount == 0);
-        var batch = cloud.Last("/events/batch");
+        var batch = Assert.Single(cloud.Requests, r => r.Path.EndsWith("/events/batch"));
         Assert.Equal("SAVED", batch.Bearer);
         Assert.Contains("\"barcode\":\"4006381333931\"", batch.Body);
-        Assert.Contains("\"pos_session_id\":\"PSS-2\"", cloud.Last("/devices/register").Body);
+        Assert.Contains("\"pos_session_id\":\"PSS-3\"", cloud.Last("/devices/register").Body);
     }
 
     [Fact]

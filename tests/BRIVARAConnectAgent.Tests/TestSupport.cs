@@ -14,11 +14,13 @@ public class FakeCloud : HttpMessageHandler
     public ConcurrentQueue<(string Path, string? Bearer, string Body)> Requests { get; } = new();
     public string? Refuse { get; set; }
     public string? Down { get; set; }
+    public string? Slow { get; set; }
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         var path = request.RequestUri!.AbsolutePath;
         Requests.Enqueue((path, request.Headers.Authorization?.Parameter, await request.Content!.ReadAsStringAsync(cancellationToken)));
+        if (Slow != null && path.Contains(Slow)) await Task.Delay(500, cancellationToken);
         if (Down != null && path.Contains(Down)) throw new HttpRequestException("cloud unreachable");
         if (Refuse != null && path.Contains(Refuse)) return new HttpResponseMessage(HttpStatusCode.Unauthorized) { Content = new StringContent("""{"ok":false}""") };
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -63,7 +64,15 @@ public class BrivaraWebSocketClient : IDisposable
                     }
                     if (result.MessageType == WebSocketMessageType.Text)
                     {
-                        var json = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                        // A command may be larger than the buffer or come in several frames: read up to its end
+                        using var message = new MemoryStream();
+                        message.Write(buffer, 0, result.Count);
+                        while (!result.EndOfMessage)
+                        {
+                            result = await _webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), token);
+                            message.Write(buffer, 0, result.Count);
+                        }
+                        var json = Encoding.UTF8.GetString(message.ToArray());
                         try
                         {
                             var doc = JsonDocument.Parse(json);

@@ -96,7 +96,9 @@ public class SerialBarcodeAdapter : IDeviceAdapter
                 // In COTS barcode devices, line terminations represent barcode end (EOD signal)
                 if (bufferedString.Contains('\r') || bufferedString.Contains('\n'))
                 {
-                    var parts = bufferedString.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    // Only what ends in a terminator is a barcode; the start of the next one stays in the buffer
+                    var end = bufferedString.LastIndexOfAny(new[] { '\r', '\n' });
+                    var parts = bufferedString.Substring(0, end).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (var part in parts)
                     {
                         var barcode = part.Trim();
@@ -115,6 +117,7 @@ public class SerialBarcodeAdapter : IDeviceAdapter
                         }
                     }
                     _buffer.Clear();
+                    _buffer.Append(bufferedString, end + 1, bufferedString.Length - end - 1);
                 }
             }
         }

@@ -25,6 +25,7 @@ public class ConnectAgentService : IDisposable
     private readonly OfflineQueueManager _offlineQueue;
     private PosSession? _session;
     private Timer? _heartbeatTimer;
+    private int _flushing;
 
     public string ConnectorId { get; } = $"CONNECTOR-{Environment.MachineName.ToUpperInvariant()}";
     public CredentialStore CredentialStore { get; }
@@ -99,13 +100,21 @@ public class ConnectAgentService : IDisposable
 
         try
         {
-            if (!await _cloudClient.SendHeartbeatAsync(session.PosSessionId)) return;
+            // One flush at a time: an overlapping one would send the same batch again and acknowledge it twice
+            if (!await _cloudClient.SendHeartbeatAsync(session.PosSessionId) || Interlocked.Exchange(ref _flushing, 1) == 1) return;
 
             // The cloud is back: flush what was held offline
-            List<HardwareEvent> batch;
-            while ((batch = _offlineQueue.PeekBatch()).Count > 0 && await _cloudClient.SendBatchEventsAsync(batch))
+            try
             {
-                _offlineQueue.AcknowledgeBatch(batch.Count);
+                List<HardwareEvent> batch;
+                while ((batch = _offlineQueue.PeekBatch()).Count > 0 && await _cloudClient.SendBatchEventsAsync(batch))
+                {
+                    _offlineQueue.AcknowledgeBatch(batch.Count);
+                }
+            }
+            finally
+            {
+                Volatile.Write(ref _flushing, 0);
             }
         }
         catch (Exception)
