@@ -116,8 +116,7 @@ public class SerialBarcodeAdapter : IDeviceAdapter
                             EventReceived?.Invoke(this, hwEvent);
                         }
                     }
-                    _buffer.Clear();
-                    _buffer.Append(bufferedString, end + 1, bufferedString.Length - end - 1);
+                    _buffer.Remove(0, end + 1);
                 }
             }
         }
