@@ -9,7 +9,7 @@ using BRIVARA.ConnectAgent.Core.Models;
 namespace BRIVARA.ConnectAgent.Core.Cloud;
 
 /// <summary>
-/// Offline local queue storing Hardware Events in %APPDATA%\FLOVO\POSConnectAgent\offline_events.json
+/// Offline local queue storing Hardware Events in %APPDATA%\BRIVARA\POSConnectAgent\offline_events.json
 /// to prevent data loss during internet connectivity outages.
 /// </summary>
 public class OfflineQueueManager
